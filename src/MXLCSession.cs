@@ -250,6 +250,7 @@ namespace NationalInstruments.MXLC
 
         private void LogNIErrStatus(NIErrStatus status)
         {
+            System.Diagnostics.Trace.WriteLine("MXLC native error " + status.GetCode() + ": " + status.GetJson());
         }
 
         public static MXLCSession Instance
