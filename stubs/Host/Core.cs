@@ -52,12 +52,9 @@ namespace NationalInstruments.Core
     {
         public BasicActivity(ActivityResourceAffinities affinities, AsyncTaskPriorityToken priority, string name, Func<bool> canRun, Action work)
         {
-            Name = name;
             CanRun = canRun;
             Work = work;
         }
-
-        public string Name { get; }
 
         public Func<bool> CanRun { get; }
 

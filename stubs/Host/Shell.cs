@@ -198,11 +198,8 @@ namespace NationalInstruments.ContextualHelp
     {
         public CustomInfoTipProvider(string title, string message, object image)
         {
-            Title = title;
             Message = message;
         }
-
-        public string Title { get; }
 
         public string Message { get; }
     }
