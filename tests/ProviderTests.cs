@@ -107,7 +107,8 @@ namespace NationalInstruments.MXLC.Tests
         [Fact]
         public void TheFilteringGroupIsAddedOnlyWhenEverySelectedElementIsAnMXLCName()
         {
-            var selection = Select(CreateProvider());
+            var provider = CreateProvider();
+            var selection = Select(provider);
 
             var group = ShowCommands(selection).ConfigurationPaneGroups.Single();
             Assert.Equal("Filtering", group.Key.LabelTitle);
@@ -116,7 +117,7 @@ namespace NationalInstruments.MXLC.Tests
 
             var other = IONameControlModel.Create(ElementCreateInfo.ForNew);
             other.InstanceData.UdrNamespace = "Other";
-            selection.Add(new IONameControlViewModel(other, selection.OfType<IONameControlViewModel>().Single().Provider, _transactions));
+            selection.Add(new IONameControlViewModel(other, provider, _transactions));
             Assert.Empty(ShowCommands(selection).ConfigurationPaneGroups);
         }
 
