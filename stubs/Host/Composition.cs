@@ -22,13 +22,17 @@ namespace NationalInstruments.Composition
         /// </summary>
         public CompositionHost(params Assembly[] plugIns)
         {
-            var types = plugIns.Concat(new[] { typeof(CompositionHost).Assembly }).SelectMany(LoadableTypes).ToList();
-            var readable = types.Where(MembersReadable).ToList();
-            _container = new CompositionContainer(new TypeCatalog(readable));
+            var readable = new AggregateCatalog();
             var batch = new CompositionBatch();
             batch.AddExportedValue(this);
-            foreach (var type in types.Except(readable))
+            foreach (var type in plugIns.Concat(new[] { typeof(CompositionHost).Assembly }).SelectMany(LoadableTypes))
             {
+                var catalog = new TypeCatalog(type);
+                if (MembersReadable(catalog))
+                {
+                    readable.Catalogs.Add(catalog);
+                    continue;
+                }
                 var instance = new Lazy<object>(() => Activator.CreateInstance(type, true));
                 foreach (var export in type.GetCustomAttributes<ExportAttribute>(false))
                 {
@@ -37,6 +41,7 @@ namespace NationalInstruments.Composition
                     batch.AddExport(new Export(export.ContractName ?? AttributedModelServices.GetContractName(contract), metadata, () => instance.Value));
                 }
             }
+            _container = new CompositionContainer(readable);
             _container.Compose(batch);
         }
 
@@ -57,11 +62,11 @@ namespace NationalInstruments.Composition
             return instance;
         }
 
-        private static bool MembersReadable(Type type)
+        private static bool MembersReadable(TypeCatalog catalog)
         {
             try
             {
-                foreach (var part in new TypeCatalog(type).Parts)
+                foreach (var part in catalog.Parts)
                 {
                     part.ExportDefinitions.ToList();
                     part.ImportDefinitions.ToList();
