@@ -34,7 +34,7 @@ namespace NationalInstruments.MXLC
 
     internal class NIErrStatus : Disposable
     {
-        internal const int MAX_JSON_CAPACITY = 2147483647;
+        internal const int MAX_JSON_CAPACITY = int.MaxValue;
         internal const int MIN_JSON_SIZE = 512;
 
         /// <summary>
@@ -215,9 +215,9 @@ namespace NationalInstruments.MXLC
         /// </summary>
         private static UInt32 CalcDescSizeToAllocate(UInt32 size)
         {
-            if (size <= 512)
+            if (size <= MIN_JSON_SIZE)
             {
-                return 512;
+                return MIN_JSON_SIZE;
             }
 
             size--;
