@@ -78,7 +78,7 @@ namespace NationalInstruments.MXLC.Design
         {
             get
             {
-                yield return "MXLC";
+                yield return MXLCRefnumInformation.Namespace;
             }
         }
 
@@ -89,7 +89,7 @@ namespace NationalInstruments.MXLC.Design
         {
             get
             {
-                yield return "Terminal";
+                yield return MXLCRefnumInformation.TerminalClassName;
             }
         }
 
@@ -128,9 +128,9 @@ namespace NationalInstruments.MXLC.Design
 
                 var terminalCache = localSession.GetTerminalCache();
 
-                var filterFlag = LookupValue<bool>(instanceData, "mxlcAllowFilterByDevice", false);
-                var filterValue = LookupValue<string>(instanceData, "mxlcFilterByDevice", "");
-                var showAdvanced = LookupValue<bool>(instanceData, "mxlcShowAdvanced", false);
+                var filterFlag = LookupValue<bool>(instanceData, MXLCRefnumInformation.AllowFilterByDeviceKey, false);
+                var filterValue = LookupValue<string>(instanceData, MXLCRefnumInformation.FilterByDeviceKey, "");
+                var showAdvanced = LookupValue<bool>(instanceData, MXLCRefnumInformation.ShowAdvancedKey, false);
 
                 // the items are grouped by device
                 // - the tuple's items are {displayName, value}
@@ -208,7 +208,7 @@ namespace NationalInstruments.MXLC.Design
                 // Remote targets always get exactly one resource, "OnboardClock", and return
                 // before the filter flag or system change number is recorded. As a result,
                 // HaveResourcesChanged keeps reporting true for remote instances.
-                resources.Add(new IONameControlResource("OnboardClock"));
+                resources.Add(new IONameControlResource(MXLCRefnumInformation.OnBoardClock));
                 return resources;
             }            
 
@@ -223,9 +223,9 @@ namespace NationalInstruments.MXLC.Design
 
             // Cache the options in case we need to check them again
             SetHaveFiltersChanged(instanceData, false);
-            var filterFlag = LookupValue<bool>(instanceData, "mxlcAllowFilterByDevice", false);
-            var filterValue = LookupValue<string>(instanceData, "mxlcFilterByDevice", "");
-            var showAdvanced = LookupValue<bool>(instanceData, "mxlcShowAdvanced", false);
+            var filterFlag = LookupValue<bool>(instanceData, MXLCRefnumInformation.AllowFilterByDeviceKey, false);
+            var filterValue = LookupValue<string>(instanceData, MXLCRefnumInformation.FilterByDeviceKey, "");
+            var showAdvanced = LookupValue<bool>(instanceData, MXLCRefnumInformation.ShowAdvancedKey, false);
 
             // Refresh current system change number
             SetSystemChangeNumber(instanceData, localSession.GetSystemChangeNumber());
@@ -234,7 +234,7 @@ namespace NationalInstruments.MXLC.Design
 
             // Add Terminal list
             if (terminalCache.SupportsOnBoardClock())
-                resources.Add(new IONameControlResource("OnboardClock"));
+                resources.Add(new IONameControlResource(MXLCRefnumInformation.OnBoardClock));
 
             // The list holds the onboard clock first, when supported, followed by fully qualified
             // terminal names filtered by the same three instance options that Browse uses.
@@ -326,7 +326,7 @@ namespace NationalInstruments.MXLC.Design
         {
             // The namespace "MXLC" and class "Terminal" must match SupportedUdrNamespaces and
             // SupportedUdrClasses so that the constant binds to this provider.
-            AddRefnum("MXLC", "Terminal", CreateRefnum);
+            AddRefnum(MXLCRefnumInformation.Namespace, MXLCRefnumInformation.TerminalClassName, CreateRefnum);
         }
 
         private static Literal CreateRefnum(ICreateLiteralContext context)

@@ -39,7 +39,7 @@ namespace NationalInstruments.MXLC.Design
         public static readonly ICommandEx ShowAdvancedCommand =
             CreateFilterCheckbox(StringResources.ShowAdvancedTerminalsTitle,
                                    "mxlc:ShowAdvancedTerminals",
-                                   "mxlcShowAdvanced",
+                                   MXLCRefnumInformation.ShowAdvancedKey,
                                    StringResources.ShowAdvancedTerminals_ToolTip);
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace NationalInstruments.MXLC.Design
         public static readonly ICommandEx AllowFilterByDeviceCommand =
             CreateFilterCheckbox(StringResources.FilterByDeviceNameTitle,
                                     "mxlc:AllowFilterByDevice",
-                                    "mxlcAllowFilterByDevice",
+                                    MXLCRefnumInformation.AllowFilterByDeviceKey,
                                     StringResources.FilterByDeviceName_ToolTip);
 
         /// <summary>
@@ -77,8 +77,8 @@ namespace NationalInstruments.MXLC.Design
         public static readonly ICommandEx FilterByDeviceCommand =
             CreateFilterCombobox(StringResources.DeviceNamesTitle,
                                    "mxlc:FilterByDeviceCommand",
-                                   "mxlcFilterByDevice",
-                                   "mxlcAllowFilterByDevice");
+                                   MXLCRefnumInformation.FilterByDeviceKey,
+                                   MXLCRefnumInformation.AllowFilterByDeviceKey);
 
         /// <summary>
         /// Command creation for an element.
@@ -131,7 +131,7 @@ namespace NationalInstruments.MXLC.Design
         {
             // Filtering by UdrNamespace keeps other plugins' name controls out, even when they
             // expose the same accessor interface.
-            return selection.OfType<INameInstanceDataAccessor>().Where(vm => vm.InstanceData.UdrNamespace == "MXLC").ToArray();
+            return selection.OfType<INameInstanceDataAccessor>().Where(vm => vm.InstanceData.UdrNamespace == MXLCRefnumInformation.Namespace).ToArray();
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace NationalInstruments.MXLC.Design
             // Checkboxes are hidden unless every selected MXLC name is a Terminal class and is not
             // an indicator. For an empty selection All is true, but AddMXLCContent has already
             // returned before this is reached.
-            if (!viewModels.All(vm => vm.InstanceData.UdrClass == "Terminal" && IsntIndicator(vm as IElementViewModel)))
+            if (!viewModels.All(vm => vm.InstanceData.UdrClass == MXLCRefnumInformation.TerminalClassName && IsntIndicator(vm as IElementViewModel)))
             {
                 parameter.Visible = false;
                 return false;
@@ -431,7 +431,7 @@ namespace NationalInstruments.MXLC.Design
         {
             var choiceParameter = (IChoiceCommandParameter)parameter;
             INameInstanceDataAccessor[] viewModels = GetSelectedIoNameViewModels(selection);
-            if (!viewModels.All(vm => vm.InstanceData.UdrClass == "Terminal" && IsntIndicator(vm as IElementViewModel)))
+            if (!viewModels.All(vm => vm.InstanceData.UdrClass == MXLCRefnumInformation.TerminalClassName && IsntIndicator(vm as IElementViewModel)))
             {
                 parameter.Visible = false;
                 return false;
