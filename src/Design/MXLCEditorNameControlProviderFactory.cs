@@ -301,7 +301,7 @@ namespace NationalInstruments.MXLC.Design
             object value;
             if (!instanceData.TryGetValue(instanceKey, out value) || !(value is T))
                 return defaultValue;
-            return ((T)value);
+            return (T)value;
         }
 
         static private bool IsTargetedRemotely(Envoy targetEnvoy)

@@ -169,7 +169,7 @@ namespace NationalInstruments.MXLC.Design
             {
                 // The cast assumes every MXLC name accessor's provider is an
                 // MXLCEditorNameControlProvider, and it throws otherwise.
-                var mxlcProvider = ((MXLCEditorNameControlProvider)viewModel.Provider);
+                var mxlcProvider = (MXLCEditorNameControlProvider)viewModel.Provider;
                 // The flag is set after the instance data is written, so the provider sees the new
                 // filter values when it reacts.
                 mxlcProvider.SetHaveFiltersChanged(viewModel.InstanceData, true);
@@ -356,14 +356,13 @@ namespace NationalInstruments.MXLC.Design
                 = (parameter, selection, host, site) => CanSelectFilterCheckbox(parameter, selection, getOldValue, tooltip);
 
             // The command id doubles as the transaction name for edits made through it.
-            ShellSelectionRelayCommand command = new ShellSelectionRelayCommand((parameter, selection, host, site) => SelectFilterCheckbox(parameter, selection, id, onSelect),
+            return new ShellSelectionRelayCommand((parameter, selection, host, site) => SelectFilterCheckbox(parameter, selection, id, onSelect),
                                                     canExecuteFunc)
             {
                 LabelTitle = title,
                 UIType = "checkBox",
                 UniqueId = id,
             };
-            return command;
         }
 
         /// <summary>
@@ -384,14 +383,13 @@ namespace NationalInstruments.MXLC.Design
             ShellSelectionRelayCommand.CanExecuteHandler canExecuteFunc
                 = (parameter, selection, host, site) => CanSelectFilterCombobox(parameter, selection, id, key, dependentKey);
 
-            ShellSelectionRelayCommand command = new ShellSelectionRelayCommand((parameter, selection, host, site) => SelectFilterCombobox(parameter, selection, id, key),
+            return new ShellSelectionRelayCommand((parameter, selection, host, site) => SelectFilterCombobox(parameter, selection, id, key),
                                                     canExecuteFunc)
             {
                 LabelTitle = title,
                 UIType = "comboBox",
                 UniqueId = id,
             };
-            return command;
         }
 
         private static bool CanSelectFilterCheckbox(ICommandParameter parameter,
