@@ -279,18 +279,18 @@ namespace NationalInstruments.MXLC.Design
             return directionalControl == null || directionalControl.Directionality != NationalInstruments.SourceModel.Directionality.Output;
         }
 
-        private static T GetSelectedValue<T>(IEnumerable<INameInstanceDataAccessor> viewModels, Func<INameInstanceDataAccessor, T> predicate)
+        private static T GetSelectedValue<T>(IEnumerable<INameInstanceDataAccessor> viewModels, Func<INameInstanceDataAccessor, T> selector)
         {
             // The first element's value decides. A null there is returned as it is, and so is a
             // mixed selection that falls back to default(T). Both null and default(T) read as
             // indeterminate or unset. An empty sequence throws.
-            var firstValue = predicate(viewModels.First());
+            var firstValue = selector(viewModels.First());
             if (firstValue == null)
             {
                 return firstValue;
             }
             // Equals is used because T is generic and can be a reference type.
-            if (viewModels.All(vm => firstValue.Equals(predicate(vm))))
+            if (viewModels.All(vm => firstValue.Equals(selector(vm))))
             {
                 return firstValue;
             }
