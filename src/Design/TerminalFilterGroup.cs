@@ -153,13 +153,13 @@ namespace NationalInstruments.MXLC.Design
             }
         }
 
-        private static bool HaveDeviceNamesChanged(IEnumerable<ChoiceCommandParameterChoice> choices, IEnumerable<DeviceInfo> deviceNames)
+        private static bool HaveDeviceNamesChanged(IEnumerable<ChoiceCommandParameterChoice> choices, IEnumerable<DeviceInfo> devices)
         {
             // A choice whose value is not a string makes this cast throw. SequenceEqual is
             // order-sensitive, so a reordered device list counts as a change and rebuilds the
             // choices.
             var oldChoiceValues = choices.Select(choice => (string)choice.Value);
-            var newChoiceValues = deviceNames.Select(device => device.deviceName);
+            var newChoiceValues = devices.Select(device => device.deviceName);
             return !oldChoiceValues.SequenceEqual(newChoiceValues);
         }
 
@@ -450,13 +450,13 @@ namespace NationalInstruments.MXLC.Design
                 return false;
             }
 
-            var deviceNames = MXLCSession.Instance.GetTerminalCache();
+            var devices = MXLCSession.Instance.GetTerminalCache();
             // Choices are rebuilt only the first time or when the device list differs, which
             // avoids replacing the collection on every query.
-            if (choiceParameter.Choices == null || HaveDeviceNamesChanged(choiceParameter.Choices, deviceNames))
+            if (choiceParameter.Choices == null || HaveDeviceNamesChanged(choiceParameter.Choices, devices))
             {
                 // Remove the saved device name filter when that device no longer exists.
-                if (!string.IsNullOrEmpty(oldValue) && !deviceNames.Any(device => device.deviceName.Equals(oldValue)))
+                if (!string.IsNullOrEmpty(oldValue) && !devices.Any(device => device.deviceName.Equals(oldValue)))
                 {
                     // The value is cleared to an empty string, not removed, and this edit is
                     // committed inside the can-execute query, in its own transaction.
@@ -467,7 +467,7 @@ namespace NationalInstruments.MXLC.Design
                 }
                 // Both the display name and the value are the device name, which keeps the string
                 // cast in HaveDeviceNamesChanged valid.
-                choiceParameter.Choices = deviceNames.Select(device => new ChoiceCommandParameterChoice(device.deviceName, image: null, value: device.deviceName));
+                choiceParameter.Choices = devices.Select(device => new ChoiceCommandParameterChoice(device.deviceName, image: null, value: device.deviceName));
             }
             // A mixed selection leaves oldValue null, so the combobox shows no selection.
             choiceParameter.Chosen = oldValue;
