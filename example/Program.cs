@@ -62,18 +62,18 @@ namespace NationalInstruments.MXLC.Example
             if (device >= 0)
             {
                 Check(args, "--device", commands["mxlc:AllowFilterByDevice"], selection);
-                var deviceNames = new CommandParameter();
-                commands["mxlc:FilterByDeviceCommand"].CanExecute(deviceNames, selection);
-                Console.WriteLine("Device name choices: " + string.Join(", ", deviceNames.Choices?.Select(choice => choice.DisplayName) ?? new string[0]));
-                var chosen = deviceNames.Choices?.FirstOrDefault(choice => choice.DisplayName == args.ElementAtOrDefault(device + 1));
+                var deviceChoice = new CommandParameter();
+                commands["mxlc:FilterByDeviceCommand"].CanExecute(deviceChoice, selection);
+                Console.WriteLine("Device name choices: " + string.Join(", ", deviceChoice.Choices?.Select(choice => choice.DisplayName) ?? new string[0]));
+                var chosen = deviceChoice.Choices?.FirstOrDefault(choice => choice.DisplayName == args.ElementAtOrDefault(device + 1));
                 if (chosen == null)
                 {
                     Console.WriteLine("No such device among the choices: " + args.ElementAtOrDefault(device + 1));
                     return;
                 }
-                deviceNames.Chosen = chosen.Value;
-                commands["mxlc:FilterByDeviceCommand"].Execute(deviceNames, selection);
-                Console.WriteLine("Chose device " + deviceNames.Chosen);
+                deviceChoice.Chosen = chosen.Value;
+                commands["mxlc:FilterByDeviceCommand"].Execute(deviceChoice, selection);
+                Console.WriteLine("Chose device " + deviceChoice.Chosen);
             }
             PrintSettings(control, constant);
             PrintResources(provider, control.InstanceData);
